@@ -1,0 +1,201 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Net;
+using System.Net.Sockets;
+
+namespace PhoneNetTools.Dns
+{
+    public class DnsResolver
+    {
+        public const int DnsPort = 53;
+        public const int MaximumDnsUdpMessageSize = 512;
+        private static readonly Random _random;
+        private static readonly List<IPAddress> _nameServers;
+
+        #region Name Servers
+
+        public static ReadOnlyCollection<IPAddress> NameServers
+        {
+            get
+            {
+                lock (_nameServers)
+                {
+                    return _nameServers.AsReadOnly();
+                }
+            }
+        }
+
+        public static void ClearNameServers()
+        {
+            lock (_nameServers)
+            {
+                _nameServers.Clear();
+            }
+        }
+
+        public static void AddNameServer(IPAddress address)
+        {
+            lock (_nameServers)
+            {
+                _nameServers.Add(address);
+            }
+        }
+
+        protected static IPAddress SelectRandomNameServer()
+        {
+            IPAddress result;
+            lock (_nameServers)
+            {
+                if (_nameServers.Count == 0) return null;
+
+                int ns = _random.Next(0, _nameServers.Count);
+                IPAddress addr = _nameServers[ns];
+                result = addr;
+            }
+            return result;
+        }
+        #endregion
+
+        static DnsResolver()
+        {
+            _random = new Random();
+            _nameServers = new List<IPAddress>();
+
+            // add Open DNS servers
+            _nameServers.Add(IPAddress.Parse("208.67.222.222"));
+            _nameServers.Add(IPAddress.Parse("208.67.220.220"));
+        }
+
+        public IAsyncResult BeginDnsRequest(Message message, AsyncCallback callback, object state)
+        {
+            if (message == null)
+            {
+                throw new ArgumentNullException("message");
+            }
+
+            if (message.Questions.Count < 1)
+            {
+                throw new ArgumentException("The message contains no questions.");
+            }
+            
+            var result = new AsyncResult<Message>(callback, state);
+            var container = new InternalDataContainer { AsyncResult = result, Message = message };
+
+            System.Threading.ThreadPool.QueueUserWorkItem(ExecuteDnsRequest, container);
+
+            return result;
+        }
+
+        private class InternalDataContainer
+        {
+            public IAsyncResult AsyncResult { get; set; }
+            public Message Message { get; set; }
+        }
+
+        public Message EndDnsRequest(IAsyncResult asyncResult)
+        {
+            var result = asyncResult as AsyncResult<Message>;
+
+            if (result == null)
+            {
+                throw new ArgumentException("Invalid IAsyncResult used to called EndDnsRequest.");
+            }
+
+            return result.EndInvoke();
+        }
+
+        private static void ExecuteDnsRequest(object state)
+        {
+            var arg = (InternalDataContainer) state;
+            var result = (AsyncResult<Message>) arg.AsyncResult;
+
+            Socket socket = null;
+            SocketAsyncEventArgs socketEvtArg = null;
+
+            try
+            {
+                socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+
+                socketEvtArg = new SocketAsyncEventArgs {UserToken = arg};
+                socketEvtArg.Completed += SocketEventArgs_Completed;
+
+                IPAddress addr = SelectRandomNameServer();
+                if (addr == null)
+                {
+                    throw new InvalidOperationException("No name servers given, cannot proceed.");
+                }
+
+                socketEvtArg.RemoteEndPoint = new IPEndPoint(addr, DnsPort);
+
+                byte[] rawData = arg.Message.ToRawData();
+                socketEvtArg.SetBuffer(rawData, 0, rawData.Length);
+
+                socket.SendToAsync(socketEvtArg);
+            }
+            catch (Exception ex)
+            {
+                if (socketEvtArg != null)
+                {
+                    socketEvtArg.Dispose();
+                }
+
+                if (socket != null)
+                {
+                    socket.Close();
+                }
+
+                result.SetAsCompleted(null, ex, false);
+            }
+        }
+
+        private static void SocketEventArgs_Completed(object sender, SocketAsyncEventArgs e)
+        {
+            var container = e.UserToken as InternalDataContainer;
+            var result = container.AsyncResult as AsyncResult<Message>;
+            var socket = sender as Socket;
+
+            if (e.SocketError != SocketError.Success)
+            {
+                e.Dispose();
+                socket.Close();
+
+                var sex = new SocketException((int) e.SocketError);
+                result.SetAsCompleted(null, sex, false);
+                return;
+            }
+
+            try
+            {
+                switch (e.LastOperation)
+                {
+                    case SocketAsyncOperation.SendTo:
+                        e.SetBuffer(new byte[MaximumDnsUdpMessageSize], 0, MaximumDnsUdpMessageSize);
+                        socket.ReceiveFromAsync(e);
+                        break;
+                    case SocketAsyncOperation.ReceiveFrom:
+                        byte[] rawData = e.Buffer;
+                        e.Dispose();
+                        socket.Close();
+
+                        var msg = new Message();
+                        msg.InitializeFrom(rawData);
+
+                        result.SetAsCompleted(msg, null, false);
+                        break;
+                    default:
+                        var lex = new Exception("Socket event args reported invalid operation: " + e.LastOperation);
+                        result.SetAsCompleted(null, lex, false);
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                e.Dispose();
+                socket.Close();
+
+                result.SetAsCompleted(null, ex, false);
+            }
+        }
+    }
+}
