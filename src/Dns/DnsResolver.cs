@@ -131,7 +131,10 @@ namespace PhoneNetTools.Dns
                 byte[] rawData = arg.Message.ToRawData();
                 socketEvtArg.SetBuffer(rawData, 0, rawData.Length);
 
-                socket.SendToAsync(socketEvtArg);
+                if (!socket.SendToAsync(socketEvtArg))
+                {
+                    SocketEventArgs_Completed(socket, socketEvtArg);
+                }
             }
             catch (Exception ex)
             {
@@ -171,7 +174,10 @@ namespace PhoneNetTools.Dns
                 {
                     case SocketAsyncOperation.SendTo:
                         e.SetBuffer(new byte[MaximumDnsUdpMessageSize], 0, MaximumDnsUdpMessageSize);
-                        socket.ReceiveFromAsync(e);
+                        if (!socket.ReceiveFromAsync(e))
+                        {
+                            SocketEventArgs_Completed(socket, e);
+                        }
                         break;
                     case SocketAsyncOperation.ReceiveFrom:
                         byte[] rawData = e.Buffer;
