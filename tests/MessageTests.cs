@@ -20,6 +20,11 @@ namespace PhoneNetTools.Tests
                 "1234" + "0100" + "0001" + "0000" + "0000" + "0000" +
                 "03777777" + "076578616D706C65" + "03636F6D" + "00" + "0001" + "0001");
             Assert.Equal(expected, message.ToRawData());
+
+            var singleLabel = new Message { Id = 0x1234, IsRecursionDesired = true };
+            singleLabel.Questions.Add(new Question(QType.NS) { Name = "com" });
+            expected = Convert.FromHexString("1234" + "0100" + "0001" + "0000" + "0000" + "0000" + "03636F6D" + "00" + "0002" + "0001");
+            Assert.Equal(expected, singleLabel.ToRawData());
         }
 
         [Fact]
@@ -28,12 +33,12 @@ namespace PhoneNetTools.Tests
             var message = new Message { Id = 1, IsResponse = true };
             message.AnswerRecords.Add(new GenericResourceRecord(QType.A)
             {
-                Name = "a.bc", Ttl = 3600, DataLength = 4, Data = new byte[] { 192, 0, 2, 1 }
+                Name = "localhost", Ttl = 3600, DataLength = 4, Data = new byte[] { 192, 0, 2, 1 }
             });
 
             byte[] expected = Convert.FromHexString(
                 "0001" + "8000" + "0000" + "0001" + "0000" + "0000" +
-                "0161" + "026263" + "00" + "0001" + "0001" + "00000E10" + "0004" + "C0000201");
+                "096C6F63616C686F7374" + "00" + "0001" + "0001" + "00000E10" + "0004" + "C0000201");
             Assert.Equal(expected, message.ToRawData());
         }
 

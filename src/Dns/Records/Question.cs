@@ -10,8 +10,7 @@ namespace PhoneNetTools.Dns.Records
         {
             get
             {
-                int dotCount = Name.Count(o => o == '.');
-                int nameLength = Name.Length + (dotCount > 0 ? 1 : 0) + 1;
+                int nameLength = Name.Length + 2; // a length byte for each label and the closing zero
                 nameLength += 2 + 2; // add type and class length
                 return nameLength;
             }
