@@ -1,7 +1,9 @@
 using System;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using PhoneNetTools.Dns;
 using PhoneNetTools.Dns.Records;
 using Xunit;
@@ -63,6 +65,48 @@ namespace PhoneNetTools.Tests
             }
             finally
             {
+                DnsResolver.AddNameServer(IPAddress.Loopback);
+            }
+        }
+
+        [Fact]
+        public void OnlyTheNameServersReplyToTheQueryIsTakenAndSilenceTimesOut()
+        {
+            var serverAddress = IPAddress.Parse("127.0.0.2"); // dnsmasq listens on 127.0.0.1 alone
+            DnsResolver.ClearNameServers();
+            DnsResolver.AddNameServer(serverAddress);
+            try
+            {
+                using (var nameServer = new UdpClient(new IPEndPoint(serverAddress, DnsResolver.DnsPort)))
+                using (var otherSender = new UdpClient(new IPEndPoint(serverAddress, 0)))
+                {
+                    Task.Run(() =>
+                    {
+                        IPEndPoint client = null;
+                        var reply = new Message();
+                        reply.InitializeFrom(nameServer.Receive(ref client));
+                        reply.IsResponse = true;
+                        var answer = new GenericResourceRecord(QType.A) { Name = reply.Questions[0].Name, DataLength = 4, Data = new byte[] { 192, 0, 2, 99 } };
+                        reply.AnswerRecords.Add(answer);
+                        otherSender.Send(reply.ToRawData(), client);
+                        reply.Id++;
+                        answer.Data = new byte[] { 192, 0, 2, 98 };
+                        nameServer.Send(reply.ToRawData(), client);
+                        reply.Id--;
+                        answer.Data = new byte[] { 192, 0, 2, 10 };
+                        nameServer.Send(reply.ToRawData(), client);
+                    });
+
+                    Message response = Resolve("www.phonenet.test");
+                    Assert.Equal(IPAddress.Parse("192.0.2.10"), Assert.IsType<ResourceRecordA>(Assert.Single(response.AnswerRecords)).IPAddress);
+                }
+
+                var timeout = Assert.Throws<SocketException>(() => Resolve("www.phonenet.test"));
+                Assert.Equal(SocketError.TimedOut, timeout.SocketErrorCode);
+            }
+            finally
+            {
+                DnsResolver.ClearNameServers();
                 DnsResolver.AddNameServer(IPAddress.Loopback);
             }
         }

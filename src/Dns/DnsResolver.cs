@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Net;
 using System.Net.Sockets;
+using PhoneNetTools.Utilities;
 
 namespace PhoneNetTools.Dns
 {
@@ -10,6 +11,7 @@ namespace PhoneNetTools.Dns
     {
         public const int DnsPort = 53;
         public const int MaximumDnsUdpMessageSize = 512;
+        private const int RequestTimeoutMilliseconds = 5000;
         private static readonly Random _random;
         private static readonly List<IPAddress> _nameServers;
 
@@ -21,7 +23,7 @@ namespace PhoneNetTools.Dns
             {
                 lock (_nameServers)
                 {
-                    return _nameServers.AsReadOnly();
+                    return new List<IPAddress>(_nameServers).AsReadOnly();
                 }
             }
         }
@@ -91,6 +93,7 @@ namespace PhoneNetTools.Dns
         {
             public IAsyncResult AsyncResult { get; set; }
             public Message Message { get; set; }
+            public EndPoint NameServer { get; set; }
         }
 
         public Message EndDnsRequest(IAsyncResult asyncResult)
@@ -126,11 +129,13 @@ namespace PhoneNetTools.Dns
                     throw new InvalidOperationException("No name servers given, cannot proceed.");
                 }
 
-                socketEvtArg.RemoteEndPoint = new IPEndPoint(addr, DnsPort);
+                socketEvtArg.RemoteEndPoint = arg.NameServer = new IPEndPoint(addr, DnsPort);
 
                 byte[] rawData = arg.Message.ToRawData();
                 socketEvtArg.SetBuffer(rawData, 0, rawData.Length);
 
+                // closing the socket ends a request whose reply has not come in time
+                System.Threading.Tasks.Task.Delay(RequestTimeoutMilliseconds).ContinueWith(task => socket.Close());
                 if (!socket.SendToAsync(socketEvtArg))
                 {
                     SocketEventArgs_Completed(socket, socketEvtArg);
@@ -163,7 +168,7 @@ namespace PhoneNetTools.Dns
                 e.Dispose();
                 socket.Close();
 
-                var sex = new SocketException((int) e.SocketError);
+                var sex = new SocketException((int) (e.SocketError == SocketError.OperationAborted ? SocketError.TimedOut : e.SocketError));
                 result.SetAsCompleted(null, sex, false);
                 return;
             }
@@ -180,6 +185,15 @@ namespace PhoneNetTools.Dns
                         }
                         break;
                     case SocketAsyncOperation.ReceiveFrom:
+                        // a datagram from another sender or for another query is not the reply: wait for the next one
+                        if (!e.RemoteEndPoint.Equals(container.NameServer) || BigEndianBitConverter.ToUInt16(e.Buffer, 0) != container.Message.Id)
+                        {
+                            if (!socket.ReceiveFromAsync(e))
+                            {
+                                SocketEventArgs_Completed(socket, e);
+                            }
+                            break;
+                        }
                         byte[] rawData = e.Buffer;
                         e.Dispose();
                         socket.Close();

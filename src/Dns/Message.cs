@@ -73,7 +73,7 @@ namespace PhoneNetTools.Dns
             set
             {
                 GuardHeader();
-                _rawData[2] |= (byte)(((int)value & 0xF) << 3);
+                _rawData[2] = (byte)((_rawData[2] & ~0x78) | (((int)value & 0xF) << 3));
             }
         }
 
@@ -161,7 +161,7 @@ namespace PhoneNetTools.Dns
             set
             {
                 GuardHeader();
-                _rawData[3] |= (byte)((int)value & 0xF);
+                _rawData[3] = (byte)((_rawData[3] & ~0xF) | ((int)value & 0xF));
             }
         }
 

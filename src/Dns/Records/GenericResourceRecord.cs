@@ -26,7 +26,7 @@ namespace PhoneNetTools.Dns.Records
         {
             get
             {
-                int nameLength = Name.Length + 2; // a length byte for each label and the closing zero
+                int nameLength = System.Text.Encoding.UTF8.GetByteCount(Name) + 2; // a length byte for each label and the closing zero
                 nameLength += 2 + 2; // add type and class length
                 return nameLength + 4 + 2 + DataLength; // add ttl, data length and data
             }
