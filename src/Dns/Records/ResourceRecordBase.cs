@@ -30,8 +30,8 @@ namespace PhoneNetTools.Dns.Records
             string[] labels = Name.Split('.');
             foreach (string label in labels)
             {
-                rawData[startIndex] = (byte)System.Text.Encoding.UTF8.GetByteCount(label);
                 byte[] labelAsBytes = System.Text.Encoding.UTF8.GetBytes(label);
+                rawData[startIndex] = (byte)labelAsBytes.Length;
                 Array.Copy(labelAsBytes, 0, rawData, startIndex + 1, labelAsBytes.Length);
                 startIndex += labelAsBytes.Length + 1;
             }
