@@ -168,8 +168,8 @@ namespace PhoneNetTools.Dns
                 e.Dispose();
                 socket.Close();
 
-                var sex = new SocketException((int) (e.SocketError == SocketError.OperationAborted ? SocketError.TimedOut : e.SocketError));
-                result.SetAsCompleted(null, sex, false);
+                var socketException = new SocketException((int) (e.SocketError == SocketError.OperationAborted ? SocketError.TimedOut : e.SocketError));
+                result.SetAsCompleted(null, socketException, false);
                 return;
             }
 
@@ -204,8 +204,8 @@ namespace PhoneNetTools.Dns
                         result.SetAsCompleted(msg, null, false);
                         break;
                     default:
-                        var lex = new Exception("Socket event args reported invalid operation: " + e.LastOperation);
-                        result.SetAsCompleted(null, lex, false);
+                        var operationException = new Exception("Socket event args reported invalid operation: " + e.LastOperation);
+                        result.SetAsCompleted(null, operationException, false);
                         break;
                 }
             }

@@ -312,9 +312,9 @@ namespace PhoneNetTools.Dns
                 index = nameServerRecord.ToRawData(result, index);
             }
 
-            foreach (GenericResourceRecord nameServerRecord in AdditionalRecords)
+            foreach (GenericResourceRecord additionalRecord in AdditionalRecords)
             {
-                index = nameServerRecord.ToRawData(result, index);
+                index = additionalRecord.ToRawData(result, index);
             }
 
             return result;

@@ -23,9 +23,9 @@ namespace PhoneNetTools.Dns.Records
             QType qType = ExtractQType(rawData, ref startIndex);
             QClass qClass = ExtractQClass(rawData, ref startIndex);
 
-            GenericResourceRecord answerRecord = CreateResourceRecord(qType, qClass, name);
-            startIndex = answerRecord.FromRawData(rawData, startIndex);
-            return answerRecord;
+            GenericResourceRecord resourceRecord = CreateResourceRecord(qType, qClass, name);
+            startIndex = resourceRecord.FromRawData(rawData, startIndex);
+            return resourceRecord;
         }
 
         private static QType ExtractQType(byte[] rawData, ref int startIndex)
