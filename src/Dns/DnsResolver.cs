@@ -51,9 +51,8 @@ namespace PhoneNetTools.Dns
             {
                 if (_nameServers.Count == 0) return null;
 
-                int ns = _random.Next(0, _nameServers.Count);
-                IPAddress addr = _nameServers[ns];
-                result = addr;
+                int index = _random.Next(0, _nameServers.Count);
+                result = _nameServers[index];
             }
             return result;
         }

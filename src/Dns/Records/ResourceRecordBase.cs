@@ -36,7 +36,7 @@ namespace PhoneNetTools.Dns.Records
                 startIndex += labelAsBytes.Length + 1;
             }
 
-            rawData[startIndex] = (byte)0;
+            rawData[startIndex] = 0;
             startIndex++;
 
             byte[] temp = BigEndianBitConverter.GetBytes((ushort)Type);
